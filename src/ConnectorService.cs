@@ -100,7 +100,7 @@ internal class ConnectorService : ServiceBase
     /// </summary>
     private static string GetOAuthToken()
     {
-        string key = "CREDENTIAL_KEY_PLACEHOLDER";
+        string key = ConfigurationManager.AppSettings["credentialKey"];
         var client = new RestClient("https://" + ConfigurationManager.AppSettings["snowUrl"] + "/oauth_token.do");
         var request = new RestRequest(Method.POST);
         request.AddParameter("grant_type", "password");

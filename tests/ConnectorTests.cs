@@ -72,10 +72,16 @@ public class ConnectorTests
         Assert.Equal("Database Team", (string)Incident(Alert(DiskAlert))["assignment_group"]);
     }
 
-    [Fact]
-    public void PollWithOAuthSendsATokenFromServiceNow()
+    [Theory]
+    [InlineData("false")]
+    [InlineData("true")]
+    public void PollDecryptsTheCredentialsWithTheConfiguredKeyAndWithOAuthSendsAToken(string oauth)
     {
-        Set("snowOauth", "true");
+        Set("snowOauth", oauth);
+        Set("credentialKey", "Another-Key-2026");
+        Set("snowUsr", "i7kG0D618NiQDsxo05jMjY7l7dJcvi+Ukwc1SFWKyDw=");
+        Set("snowPass", "crFyrLUFePHjXW4PYBGDkf4Swl/oQXxbhajPyEXAbya6FwrvZKsDt7tRtp8zFNVc");
+        Set("snowClientSecret", "oiFVssI675OX8vCqWjhFpWkXQObnxu8o9vbYFoEclGVhWXCEZ/tfY5P/frBdQ5OZ");
         InstalledService().Poll();
         Assert.Equal("Web Team", (string)Incident(Alert(WebAlert))["assignment_group"]);
     }
