@@ -105,9 +105,9 @@ internal class ConnectorService : ServiceBase
         var request = new RestRequest(Method.POST);
         request.AddParameter("grant_type", "password");
         request.AddParameter("client_id", ConfigurationManager.AppSettings["snowClientId"]);
-        request.AddParameter("client_secret", Mitchell.TurtleOut(ConfigurationManager.AppSettings["snowClientSecret"], key));
-        request.AddParameter("username", Mitchell.TurtleOut(ConfigurationManager.AppSettings["snowUsr"], key));
-        request.AddParameter("password", Mitchell.TurtleOut(ConfigurationManager.AppSettings["snowPass"], key));
+        request.AddParameter("client_secret", CredentialCipher.Decrypt(ConfigurationManager.AppSettings["snowClientSecret"], key));
+        request.AddParameter("username", CredentialCipher.Decrypt(ConfigurationManager.AppSettings["snowUsr"], key));
+        request.AddParameter("password", CredentialCipher.Decrypt(ConfigurationManager.AppSettings["snowPass"], key));
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
         IRestResponse response = client.Execute(request);

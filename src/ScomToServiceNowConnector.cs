@@ -48,7 +48,7 @@ internal class AlertPropertiesModificationProcessingAction
         m_managementGroup = mg;
         m_windowsComputerClass = windowsComputerClass;
         m_hostingRelationship = hostingRelationship;
-        string wSnowUsr = Mitchell.TurtleOut(ConfigurationManager.AppSettings["snowUsr"], ConfigurationManager.AppSettings["credentialKey"]);
+        string wSnowUsr = CredentialCipher.Decrypt(ConfigurationManager.AppSettings["snowUsr"], ConfigurationManager.AppSettings["credentialKey"]);
         string wAlertLink = GenerateWebConsoleUrl(alert);
 
         List<SnowAlert> snowPayload = new List<SnowAlert>();
@@ -163,7 +163,7 @@ internal class AlertPropertiesModificationProcessingAction
             }
             else
             {
-                string wSnowPass = Mitchell.TurtleOut(ConfigurationManager.AppSettings["snowPass"], ConfigurationManager.AppSettings["credentialKey"]);
+                string wSnowPass = CredentialCipher.Decrypt(ConfigurationManager.AppSettings["snowPass"], ConfigurationManager.AppSettings["credentialKey"]);
                 client.Authenticator = new HttpBasicAuthenticator(wSnowUsr, wSnowPass);
             }
             request.AddParameter("application/json", jsonPayload, ParameterType.RequestBody);
