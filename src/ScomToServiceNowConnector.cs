@@ -175,14 +175,13 @@ internal class AlertPropertiesModificationProcessingAction
             IRestResponse response = client.Execute(request);
             if (response.StatusCode == 0)
             {
-                string err1 = "Error Msg: Error connecting to ServiceNow URL";
-                Common.LogEvent(err1 + " HTTPStatusCode == 0", EventLogEntryType.Error, 11);
-                throw new Exception(err1);
+                string wError = "Error Msg: Error connecting to ServiceNow URL";
+                Common.LogEvent(wError + " HTTPStatusCode == 0", EventLogEntryType.Error, 11);
+                throw new Exception(wError);
             }
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
-                string err2 = "HttpStatusCode.Unauthorized";
-                Common.LogEvent(err2 + " HttpStatusCode.Unauthorized", EventLogEntryType.Warning, 11);
+                Common.LogEvent("HttpStatusCode.Unauthorized HttpStatusCode.Unauthorized", EventLogEntryType.Warning, 11);
             }
             if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
             {
@@ -675,14 +674,12 @@ internal class ConnectorConfiguration
 
     internal AlertSource GetPropertiesForAlertSourceJson(Guid alertSourceId)
     {
-        AlertSource alertSource = m_connectorConfigurationStorage.GetSourcesJson(alertSourceId);
-        return alertSource;
+        return m_connectorConfigurationStorage.GetSourcesJson(alertSourceId);
     }
 
     internal bool IsConfigReloadRequired()
     {
-        DateTime tempDateTime = new FileInfo(Common.GetConfigurationFilePath()).LastWriteTime;
-        return DateTime.Compare(tempDateTime, m_latestConfigDateTime) > 0;
+        return DateTime.Compare(new FileInfo(Common.GetConfigurationFilePath()).LastWriteTime, m_latestConfigDateTime) > 0;
     }
 }
 }
