@@ -13,8 +13,8 @@ using Xunit;
 namespace Microsoft.EnterpriseManagement.Mom.AlertUpdateConnector.Tests
 {
 /// <summary>
-/// The connector's jobs against a copy of the sample management group (stubs/OperationsManager/localhost.json) and
-/// the ServiceNow stand-in, which stubs/ServiceNow/start must have started.
+/// Install, removal and alert forwarding, against a copy of the sample management group
+/// (stubs/OperationsManager/localhost.json) and the ServiceNow stand-in, which stubs/ServiceNow/start must have started.
 /// </summary>
 public class ConnectorTests
 {
